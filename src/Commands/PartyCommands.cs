@@ -1,0 +1,35 @@
+using System.Linq;
+using WeldeTor.Core;
+using WeldeTor.Network;
+using WeldeTor.UI;
+
+namespace WeldeTor.Commands;
+
+internal static class PartyCommands
+{
+    internal static void Register()
+    {
+        new Terminal.ConsoleCommand("party", "Party commands: create/invite/accept/leave/kick/disband/list", args => Run(args));
+    }
+
+    private static void Run(Terminal.ConsoleEventArgs a)
+    {
+        if (Player.m_localPlayer == null) { a.Context.AddString("No local player."); return; }
+        string[] part = a.Args.Skip(1).ToArray();
+        if (part.Length == 0) { a.Context.AddString("party create <name> | invite <player> | accept | leave | disband | list"); return; }
+        switch (part[0].ToLowerInvariant())
+        {
+            case "create": PartyRpc.Client("FP_CreateParty", string.Join(" ", part.Skip(1)), (int)PartyVisibility.Public); break;
+            case "invite":
+                Player? target = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName().Equals(string.Join(" ", part.Skip(1)), System.StringComparison.OrdinalIgnoreCase));
+                if (target == null) { a.Context.AddString("Player not found."); break; }
+                PartyRpc.Client("FP_Invite", target.GetPlayerID());
+                break;
+            case "accept": if (string.IsNullOrEmpty(PartyHud.PendingInviteId)) a.Context.AddString("No active party invite."); else PartyRpc.Client("FP_InviteResponse", PartyHud.PendingInviteId, true); break;
+            case "leave": PartyRpc.Client("FP_Leave"); break;
+            case "disband": PartyRpc.Client("FP_Disband"); break;
+            case "list": a.Context.AddString(string.Join(", ", PartyManager.Instance!.Parties.Select(x => x.Name + " (" + x.Members.Count + ")"))); break;
+            default: a.Context.AddString("Unknown party command."); break;
+        }
+    }
+}
