@@ -30,3 +30,14 @@ public sealed class Party
     public PartyVisibility Visibility;
     public PartyPurpose Purpose;
 }
+
+public enum PartyVisibility
+{
+    Public,
+    RequestToJoin,
+    InviteOnly
+}
+
+public enum PartyPurpose
+{
+}

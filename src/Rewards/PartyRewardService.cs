@@ -4,6 +4,10 @@ using WeldeTor.Core;
 using UnityEngine;
 
 namespace WeldeTor.Rewards {
+    public enum PartyRewardType {
+        Experience
+    }
+
     public static class PartyRewardService {
         public static event Action<long, PartyRewardType, float> OnRewardEligible;
         internal static int Share(long source, PartyRewardType type, float amount, Vector3 position) {
