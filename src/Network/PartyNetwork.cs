@@ -20,11 +20,11 @@ namespace WeldeTor.Network {
     internal static class PartyRpc {
         internal const string Create = "FP_CreateParty", Invite = "FP_Invite", InviteIncoming = "FP_InviteIncoming", InviteResponse = "FP_InviteResponse", Join = "FP_Join", Leave = "FP_Leave", Kick = "FP_Kick", Disband = "FP_Disband", RequestBrowser = "FP_RequestBrowser", BrowserSnapshot = "FP_BrowserSnapshot", PartySnapshot = "FP_PartySnapshot", Chat = "FP_Chat", Result = "FP_Result", Ping = "FP_Ping",
             SetJoinMode = "FP_SetJoinMode", RequestJoin = "FP_RequestJoin", JoinRequestIncoming = "FP_JoinRequestIncoming", JoinRequestResponse = "FP_JoinRequestResponse", JoinRequestsSnapshot = "FP_JoinRequestsSnapshot", RequestOnlinePlayers = "FP_RequestOnlinePlayers", OnlinePlayersSnapshot = "FP_OnlinePlayersSnapshot", TransferLeader = "FP_TransferLeader";
-        private static bool registered;
+        private static ZRoutedRpc? registered;
 
         internal static void Register() {
-            if (registered || ZRoutedRpc.instance == null) return;
-            registered = true;
+            if (registered == ZRoutedRpc.instance || ZRoutedRpc.instance == null) return;
+            registered = ZRoutedRpc.instance;
             var rpc = ZRoutedRpc.instance;
             rpc.Register<string, int>(Create, (sender, name, mode) => Server(sender, playerId => { PartyManager.Instance.TryCreate(playerId, name, SafeVisibility(mode), out var message); SendResult(playerId, message); }));
             rpc.Register<long>(Invite, (sender, target) => Server(sender, playerId => { PartyManager.Instance.TryInvite(playerId, target, out var message); SendResult(playerId, message); }));

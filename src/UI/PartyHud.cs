@@ -169,6 +169,7 @@ internal sealed class PartyHud : MonoBehaviour
 
     internal static void SetSnapshot(PartySnapshot? value)
     {
+        bool partyChanged = snapshot?.Id != value?.Id;
         snapshot = value;
         if (value == null)
         {
@@ -183,7 +184,7 @@ internal sealed class PartyHud : MonoBehaviour
 
         if (live != null && live.windowOpen)
         {
-            if (value != null)
+            if (partyChanged)
                 live.page = PartyPage.Hall;
             live.BuildWindow();
         }
