@@ -68,6 +68,14 @@ internal sealed class Game : IDisposable
     internal List<object[]> Sent(int peer, string rpc) =>
         ZRoutedRpc.instance!.m_sent.Where(call => call.Target == Peers[peer].m_uid && call.Method == rpc).Select(call => call.Args).ToList();
 
+    internal string Result(int peer) => (string)Sent(peer, "FP_Result").Last()[0];
+
+    internal string Create(int peer, string name, WeldeTor.Core.PartyVisibility mode = default)
+    {
+        From(peer, "FP_CreateParty", name, (int)mode);
+        return LastSnapshot(peer)!.Id;
+    }
+
     internal PartySnapshot? LastSnapshot(int peer)
     {
         string payload = (string)Sent(peer, "FP_PartySnapshot").Last()[0];
