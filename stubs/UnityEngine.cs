@@ -103,8 +103,7 @@ public class Object
 
 public enum FindObjectsSortMode
 {
-    None,
-    InstanceID
+    None
 }
 
 public sealed class GameObject : Object
@@ -306,8 +305,7 @@ public static class RectTransformUtility
 public enum RenderMode
 {
     ScreenSpaceOverlay,
-    ScreenSpaceCamera,
-    WorldSpace
+    ScreenSpaceCamera
 }
 
 public sealed class Canvas : Behaviour
@@ -343,8 +341,7 @@ public static class Screen
 public enum CursorLockMode
 {
     None,
-    Locked,
-    Confined
+    Locked
 }
 
 public static class Cursor

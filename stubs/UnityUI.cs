@@ -36,8 +36,7 @@ namespace UnityEngine.EventSystems
         public enum InputButton
         {
             Left,
-            Right,
-            Middle
+            Right
         }
 
         public InputButton button { get; set; }
@@ -88,10 +87,7 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Simple
         }
 
         public Sprite? sprite { get; set; }
@@ -140,8 +136,7 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
-            ScaleWithScreenSize
+            ConstantPixelSize
         }
 
         public ScaleMode uiScaleMode { get; set; }
@@ -166,13 +161,11 @@ namespace TMPro
 
     public enum TextWrappingModes
     {
-        NoWrap,
         Normal
     }
 
     public enum TextOverflowModes
     {
-        Overflow,
         Ellipsis
     }
 
@@ -208,15 +201,12 @@ namespace TMPro
 
         public enum LineType
         {
-            SingleLine,
-            MultiLineSubmit,
-            MultiLineNewline
+            SingleLine
         }
 
         public enum ContentType
         {
-            Standard,
-            Alphanumeric
+            Standard
         }
 
         private string value = "";

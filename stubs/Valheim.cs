@@ -246,25 +246,20 @@ public sealed class Minimap : MonoBehaviour
 
     public enum PinType
     {
-        Icon0,
         Player = 10
     }
 
     public sealed class PinData
     {
         public string m_name = "";
-        public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save, m_checked;
-        public long m_ownerID;
-        public string? m_author;
     }
 
     public static bool InTextInput() => instance != null && instance.m_inTextInput;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, string? author)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_pos = pos, m_name = name };
         m_pins.Add(pin);
         return pin;
     }
@@ -302,7 +297,6 @@ public sealed class MessageHud : MonoBehaviour
 
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 

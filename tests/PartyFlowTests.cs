@@ -81,6 +81,26 @@ public class PartyFlowTests
     }
 
     [Fact]
+    public void JoinRequestRulesRefuseWrongModesDuplicatesMembersAndDroppedRequests()
+    {
+        using var game = new Game("Astrid", "Bjorn", "Cara");
+        string party = game.Create(Astrid, "Vikings");
+        game.From(Bjorn, "FP_RequestJoin", party);
+        Assert.Equal("This party does not accept join requests.", game.Result(Bjorn));
+        game.From(Astrid, "FP_SetJoinMode", 1);
+        game.From(Bjorn, "FP_RequestJoin", party);
+        game.From(Bjorn, "FP_RequestJoin", party);
+        Assert.Equal("Your join request is already pending.", game.Result(Bjorn));
+        game.Create(Cara, "Raiders");
+        game.From(Cara, "FP_RequestJoin", party);
+        Assert.Equal("You are already in a party.", game.Result(Cara));
+        game.From(Astrid, "FP_SetJoinMode", 0);
+        Assert.Empty(PartyDirectory.DecodeJoinRequests((string)game.Sent(Astrid, "FP_JoinRequestsSnapshot").Last()[0]));
+        game.From(Astrid, "FP_JoinRequestResponse", 3L, true);
+        Assert.Equal("Join request is no longer available.", game.Result(Astrid));
+    }
+
+    [Fact]
     public void InvitationsAreAnsweredAndMembersInviteOnlyWhenAllowed()
     {
         using var game = new Game("Astrid", "Bjorn", "Cara");
@@ -98,6 +118,9 @@ public class PartyFlowTests
         Plugin.Settings.MembersCanInvite.Value = true;
         game.From(Bjorn, "FP_Invite", 4L);
         Assert.Equal(new object[] { party, "Bjorn", "Vikings" }, game.Sent(Cara, "FP_InviteIncoming").Single());
+        Plugin.Settings.MembersCanInvite.Value = false;
+        game.From(Cara, "FP_InviteResponse", party, true);
+        Assert.Equal("The inviter no longer has permission.", game.Result(Cara));
     }
 
     [Fact]
@@ -221,6 +244,10 @@ public class PartyFlowTests
         game.Restart();
         Assert.Equal("Vikings", PartyManager.Instance!.Parties.Single().Name);
         Assert.False(Plugin.Settings.ShowHp.Value);
+        Plugin.Settings.Persist.Value = false;
+        game.Type("party disband");
+        game.Restart();
+        Assert.Single(PartyManager.Instance.Parties);
     }
 
     [Fact]
