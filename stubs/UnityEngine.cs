@@ -93,8 +93,8 @@ public class Object
 
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
     {
-        if (typeof(T) == typeof(GameObject)) return live.ToArray().OfType<T>().ToArray();
-        return live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).Where(c => !c.destroyed).OfType<T>().ToArray();
+        GameObject[] active = live.Where(g => g.activeInHierarchy).ToArray();
+        return typeof(T) == typeof(GameObject) ? active.OfType<T>().ToArray() : active.SelectMany(g => g.components).Where(c => !c.destroyed).OfType<T>().ToArray();
     }
 
     internal static MonoBehaviour[] Behaviours() =>
