@@ -54,9 +54,7 @@ public class ApiTests
     public void ShareRewardGivesHalfToOtherMembersWithinAHundredMetres()
     {
         using var game = new Game("Astrid", "Bjorn", "Cara");
-        string party = game.Create(0, "Vikings");
-        game.From(1, "FP_Join", party);
-        game.From(2, "FP_Join", party);
+        game.CreateJoinedBy(0, "Vikings", 1, 2);
         Game.PlayerOf(3L).transform.position = new Vector3(60f, 0f, 80f);
         Game.PlayerOf(4L).transform.position = new Vector3(0f, 0f, 101f);
         var eligible = new List<(long, PartyRewardType, float)>();

@@ -76,6 +76,14 @@ internal sealed class Game : IDisposable
         return LastSnapshot(peer)!.Id;
     }
 
+    /// <summary>The leader's public party, which each of the other peers then joins.</summary>
+    internal string CreateJoinedBy(int leader, string name, params int[] members)
+    {
+        string party = Create(leader, name);
+        foreach (int member in members) From(member, "FP_Join", party);
+        return party;
+    }
+
     internal PartySnapshot? LastSnapshot(int peer)
     {
         string payload = (string)Sent(peer, "FP_PartySnapshot").Last()[0];

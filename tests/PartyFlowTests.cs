@@ -157,9 +157,7 @@ public class PartyFlowTests
     public void LeadershipPassesToAnAssistantElseTheEarliestAndTheLastOutEndsTheParty()
     {
         using var game = new Game("Astrid", "Bjorn", "Cara");
-        string party = game.Create(Astrid, "Vikings");
-        game.From(Bjorn, "FP_Join", party);
-        game.From(Cara, "FP_Join", party);
+        string party = game.CreateJoinedBy(Astrid, "Vikings", Bjorn, Cara);
         game.From(Astrid, "FP_Leave");
         Assert.Equal("You left the party.", game.Result(Astrid));
         Assert.Equal(3L, game.LastSnapshot(Cara)!.Leader);
@@ -176,9 +174,7 @@ public class PartyFlowTests
     public void OnlyTheLeaderKicksAndTheKickedPlayerIsTold()
     {
         using var game = new Game("Astrid", "Bjorn", "Cara");
-        string party = game.Create(Astrid, "Vikings");
-        game.From(Bjorn, "FP_Join", party);
-        game.From(Cara, "FP_Join", party);
+        game.CreateJoinedBy(Astrid, "Vikings", Bjorn, Cara);
         game.From(Bjorn, "FP_Kick", 4L);
         Assert.Equal("You cannot kick that player.", game.Result(Bjorn));
         game.From(Astrid, "FP_Kick", 3L);
