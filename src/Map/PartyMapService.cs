@@ -15,7 +15,7 @@ namespace WeldeTor.Map
             if (Time.time < next) return;
             next = Time.time + 1.5f;
             if (!Plugin.Settings.ShowPins.Value || Minimap.instance == null || Player.m_localPlayer == null) { Clear(); return; }
-            var snapshot = PartyHud.CurrentSnapshot; if (snapshot == null) return;
+            var snapshot = PartyHud.CurrentSnapshot; if (snapshot == null) { Clear(); return; }
             var seen = new HashSet<long>();
             foreach (var member in snapshot.Members)
             {
