@@ -263,19 +263,26 @@ public class PartyFlowTests
     }
 
     [Fact]
-    public void ThePartyConsoleCommandCreatesInvitesAcceptsLeavesDisbandsAndLists()
+    public void ThePartyConsoleCommandCreatesInvitesAcceptsKicksLeavesDisbandsAndLists()
     {
         using var game = new Game("Astrid");
         game.Type("party accept");
         game.Type("party create Vikings");
         game.Type("party invite Nobody");
         game.Type("party invite astrid");
+        game.From(Astrid, "FP_InviteResponse", PartyManager.Instance!.Parties.Single().PartyId, true);
+        game.Type("party kick Nobody");
+        game.Type("party kick astrid");
         game.Type("party list");
+        game.Type("party");
         game.Type("party disband");
         Assert.Contains("No active party invite.\n[Center] Party created.\nPlayer not found.\n", game.Output.Replace("\r", ""));
+        Assert.Equal(2, game.Output.Split("Player not found.").Length - 1);
+        Assert.Equal("You were removed from the party.", game.Result(Astrid));
+        Assert.Contains("| kick <player> |", game.Output);
         Assert.Contains("Vikings (1)", game.Output);
         Assert.Single(game.Sent(Astrid, "FP_InviteIncoming"));
-        Assert.Empty(PartyManager.Instance!.Parties);
+        Assert.Empty(PartyManager.Instance.Parties);
         game.Create(Astrid, "Raiders");
         game.From(Astrid, "FP_Invite", 1L);
         game.Type("party accept");

@@ -220,6 +220,28 @@ public class PartyHudTests
         Plugin.Settings.ShowPins.Value = false;
         game.Frames(31);
         Assert.Empty(Minimap.instance.m_pins);
+        Plugin.Settings.ShowPins.Value = true;
+        game.Frames(16);
+        Assert.Single(Minimap.instance.m_pins);
+        game.Type("party leave");
+        Game.PlayerOf(2L).transform.position = new Vector3(50f, 0f, 50f);
+        game.Frames(31);
+        Assert.Empty(Minimap.instance.m_pins);
+    }
+
+    [Fact]
+    public void AClientOfADedicatedServerShowsEachMembersDistanceFromItsOwnPlayer()
+    {
+        using var game = new Game(false);
+        Player.m_localPlayer!.transform.position = new Vector3(100f, 0f, 0f);
+        var snapshot = new WeldeTor.Network.PartySnapshot { Id = "p1", Name = "Vikings", Leader = 2L };
+        snapshot.Members.Add(new() { Id = 1L, Name = "Host", Online = true, Position = new Vector3(100f, 0f, 0f) });
+        snapshot.Members.Add(new() { Id = 2L, Name = "Freya", Online = true, Position = new Vector3(100f, 0f, 70f) });
+        ZRoutedRpc.instance!.Receive(1L, "FP_PartySnapshot", snapshot.Encode(), "");
+        game.Frames();
+        string shown = Game.Texts(CompactHud);
+        Assert.Contains("0 m", shown);
+        Assert.Contains("70 m", shown);
     }
 
     [Fact]

@@ -16,14 +16,15 @@ internal static class PartyCommands
     {
         if (Player.m_localPlayer == null) { a.Context.AddString("No local player."); return; }
         string[] part = a.Args.Skip(1).ToArray();
-        if (part.Length == 0) { a.Context.AddString("party create <name> | invite <player> | accept | leave | disband | list"); return; }
+        if (part.Length == 0) { a.Context.AddString("party create <name> | invite <player> | accept | leave | kick <player> | disband | list"); return; }
         switch (part[0].ToLowerInvariant())
         {
             case "create": PartyRpc.Client("FP_CreateParty", string.Join(" ", part.Skip(1)), (int)PartyVisibility.Public); break;
             case "invite":
+            case "kick":
                 Player? target = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName().Equals(string.Join(" ", part.Skip(1)), System.StringComparison.OrdinalIgnoreCase));
                 if (target == null) { a.Context.AddString("Player not found."); break; }
-                PartyRpc.Client("FP_Invite", target.GetPlayerID());
+                PartyRpc.Client(part[0].ToLowerInvariant() == "kick" ? "FP_Kick" : "FP_Invite", target.GetPlayerID());
                 break;
             case "accept": if (string.IsNullOrEmpty(PartyHud.PendingInviteId)) a.Context.AddString("No active party invite."); else PartyRpc.Client("FP_InviteResponse", PartyHud.PendingInviteId, true); break;
             case "leave": PartyRpc.Client("FP_Leave"); break;
