@@ -87,6 +87,12 @@ public class ApiTests
         game.Frames();
         Assert.Equal("WOLF", game.LastSnapshot(1)!.Members.Single(m => m.Id == 3L).ClanTag);
         Assert.Contains("Bjorn [WOLF]", Game.Texts("WeldeTor Compact HUD"));
+        LoadFcw(3L, "BEAR");
+        game.Frames(16);
+        Assert.Contains("Bjorn [BEAR]", Game.Texts("WeldeTor Compact HUD"));
+        Plugin.Settings.ShowClanTag.Value = false;
+        game.Frames();
+        Assert.DoesNotContain("[BEAR]", Game.Texts("WeldeTor Compact HUD"));
         LoadFcw(3L, "");
     }
 

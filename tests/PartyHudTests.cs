@@ -3,6 +3,7 @@ using TMPro;
 using UnityEngine;
 using WeldeTor.Core;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace WeldeTor.Tests;
 
@@ -78,6 +79,13 @@ public class PartyHudTests
         TypeInto("bjorn", submit: true);
         Assert.Contains("Raiders", Game.Texts(Hall));
         Assert.DoesNotContain("Vikings", Game.Texts(Hall));
+        TMP_InputField search = Game.Find("PartyNameInput")!.GetComponent<TMP_InputField>();
+        search.isFocused = true;
+        game.Frames(70);
+        Assert.Same(search, Game.Find("PartyNameInput")!.GetComponent<TMP_InputField>());
+        search.isFocused = false;
+        game.Frames();
+        Assert.NotSame(search, Game.Find("PartyNameInput")!.GetComponent<TMP_InputField>());
         TypeInto("Ravens", submit: true);
         game.Click("JOIN");
         Assert.Equal(2, PartyManager.Instance!.Parties.Single(p => p.Name == "Ravens").Members.Count);
@@ -170,7 +178,10 @@ public class PartyHudTests
         Assert.Contains(Game.Find(CompactHud)!.GetComponentsInChildren<RectTransform>(false), rect => rect.name == "HP" && rect.sizeDelta.x == 42f);
         Open(game);
         Assert.Null(Game.Find(CompactHud));
+        game.Click("MEMBER  Astrid");
+        game.Click("TRANSFER LEADER");
         Open(game);
+        Assert.Contains("◆ Astrid", Game.Texts(CompactHud));
         (Plugin.Settings.ShowHp.Value, Plugin.Settings.ShowDistance.Value) = (false, false);
         StandInWorld.Disconnect(game.Peers[0]);
         game.Frames(16);
@@ -180,6 +191,14 @@ public class PartyHudTests
         Game.PlayerOf(1L).m_health = 99f;
         game.Frames(16);
         Assert.Contains("OFFLINE", Game.Texts(CompactHud));
+        Plugin.Settings.ShowHp.Value = true;
+        game.Frames();
+        Assert.NotNull(Game.Find("HP"));
+        Object.Destroy(Hud.instance!.gameObject);
+        game.Frames();
+        new GameObject("Hud", typeof(RectTransform), typeof(Hud));
+        game.Frames(2);
+        Assert.Contains("PARTY  Vikings  [2]", Game.Texts(CompactHud));
     }
 
     [Fact]

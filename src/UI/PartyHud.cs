@@ -284,7 +284,8 @@ internal sealed class PartyHud : MonoBehaviour
         RecoverAfterResolutionChange();
         MaintainModalInput();
 
-        if (windowOpen && page == PartyPage.Browser && Time.time >= nextBrowserRefresh)
+        if (windowOpen && page == PartyPage.Browser && Time.time >= nextBrowserRefresh
+            && (browserSearchInput == null || !browserSearchInput.isFocused))
         {
             nextBrowserRefresh = Time.time + 6f;
             PartyRpc.Client("FP_RequestBrowser");
@@ -622,10 +623,11 @@ internal sealed class PartyHud : MonoBehaviour
     {
         if (hud == null || snapshot == null) return;
 
-        string content = snapshot.Name + "|" + string.Join("|",
+        string content = snapshot.Name + "|" + snapshot.Leader + "|" + Plugin.Settings.ShowHp.Value + ":"
+            + Plugin.Settings.ShowDistance.Value + ":" + Plugin.Settings.ShowClanTag.Value + "|" + string.Join("|",
             snapshot.Members.Select(member => member.Id + ":" + member.Name + ":"
             + member.Hp + ":" + member.MaxHp + ":" + member.Distance + ":"
-            + member.Online));
+            + member.Online + ":" + member.ClanTag));
         if (content == lastHudContent) return;
         lastHudContent = content;
 
@@ -753,6 +755,7 @@ internal sealed class PartyHud : MonoBehaviour
         launcher = null;
         blocker = null;
         nameInput = null;
+        lastHudContent = string.Empty;
         launcherPlaced = false;
         hudPlaced = false;
     }
