@@ -28,10 +28,10 @@ namespace WeldeTor.Network {
 
     internal static class PartyDirectory {
         internal static string EncodeBrowser(IEnumerable<Party> parties) {
-            List<Party> publicParties = new List<Party>(parties);
+            List<Party> list = new List<Party>(parties);
             ZPackage package = new ZPackage();
-            package.Write(publicParties.Count);
-            foreach (Party party in publicParties) {
+            package.Write(list.Count);
+            foreach (Party party in list) {
                 package.Write(party.PartyId);
                 package.Write(party.Name);
                 package.Write(PartyManager.PlayerName(party.LeaderSteamId));

@@ -75,7 +75,7 @@ internal sealed class PartyHud : MonoBehaviour
     private long selectedMemberId;
 
     private static readonly Color PartyPanelTint = new Color(0.42f, 0.35f, 0.30f, 0.98f);
-    private static string pendingInviteName = string.Empty;
+    private static string pendingInvitePartyName = string.Empty;
     private static string pendingInviterName = string.Empty;
     internal static string PendingInviteId = string.Empty;
 
@@ -173,7 +173,7 @@ internal sealed class PartyHud : MonoBehaviour
         snapshot = value;
         if (value == null)
         {
-            joinRequestEntriesStaticClear();
+            ClearJoinRequests();
         }
         else
         {
@@ -250,7 +250,7 @@ internal sealed class PartyHud : MonoBehaviour
     {
         PendingInviteId = partyId;
         pendingInviterName = inviterName;
-        pendingInviteName = partyName;
+        pendingInvitePartyName = partyName;
     }
 
     internal static void ReceiveJoinRequest(string playerName, string partyName)
@@ -258,7 +258,7 @@ internal sealed class PartyHud : MonoBehaviour
         ShowNotice($"[Join Request] {playerName} wants to join {partyName}.");
     }
 
-    private static void joinRequestEntriesStaticClear()
+    private static void ClearJoinRequests()
     {
         if (live != null)
             live.joinRequestEntries.Clear();
@@ -1246,7 +1246,7 @@ internal sealed class PartyHud : MonoBehaviour
         Text(invite.transform, "PARTY INVITATION", new Vector2(22, -24),
             new Vector2(386, 28), 20, true, TextAlignmentOptions.TopLeft);
         Text(invite.transform, pendingInviterName + " invites you to join:\n"
-            + pendingInviteName, new Vector2(22, -66), new Vector2(386, 50), 15,
+            + pendingInvitePartyName, new Vector2(22, -66), new Vector2(386, 50), 15,
             false, TextAlignmentOptions.TopLeft);
         NativeButton(invite.transform, "ACCEPT", new Vector2(22, -120),
             new Vector2(160, 34)).onClick.AddListener(() =>
