@@ -19,16 +19,16 @@ internal static class PartyCommands
         if (part.Length == 0) { a.Context.AddString("party create <name> | invite <player> | accept | leave | kick <player> | disband | list"); return; }
         switch (part[0].ToLowerInvariant())
         {
-            case "create": PartyRpc.Client("FP_CreateParty", string.Join(" ", part.Skip(1)), (int)PartyVisibility.Public); break;
+            case "create": PartyRpc.Client(PartyRpc.Create, string.Join(" ", part.Skip(1)), (int)PartyVisibility.Public); break;
             case "invite":
             case "kick":
                 Player? target = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName().Equals(string.Join(" ", part.Skip(1)), System.StringComparison.OrdinalIgnoreCase));
                 if (target == null) { a.Context.AddString("Player not found."); break; }
-                PartyRpc.Client(part[0].ToLowerInvariant() == "kick" ? "FP_Kick" : "FP_Invite", target.GetPlayerID());
+                PartyRpc.Client(part[0].ToLowerInvariant() == "kick" ? PartyRpc.Kick : PartyRpc.Invite, target.GetPlayerID());
                 break;
-            case "accept": if (string.IsNullOrEmpty(PartyHud.PendingInviteId)) a.Context.AddString("No active party invite."); else PartyRpc.Client("FP_InviteResponse", PartyHud.PendingInviteId, true); break;
-            case "leave": PartyRpc.Client("FP_Leave"); break;
-            case "disband": PartyRpc.Client("FP_Disband"); break;
+            case "accept": if (string.IsNullOrEmpty(PartyHud.PendingInviteId)) a.Context.AddString("No active party invite."); else PartyRpc.Client(PartyRpc.InviteResponse, PartyHud.PendingInviteId, true); break;
+            case "leave": PartyRpc.Client(PartyRpc.Leave); break;
+            case "disband": PartyRpc.Client(PartyRpc.Disband); break;
             case "list": a.Context.AddString(string.Join(", ", PartyManager.Instance!.Parties.Select(x => x.Name + " (" + x.Members.Count + ")"))); break;
             default: a.Context.AddString("Unknown party command."); break;
         }

@@ -109,7 +109,7 @@ public sealed class PartyManager : MonoBehaviour
             PlayerId = actor,
             ExpiresUtc = DateTime.UtcNow.AddSeconds(Mathf.Max(10, Plugin.Settings.JoinRequestTimeoutSeconds.Value))
         };
-        PartyRpc.Send(party.LeaderSteamId, "FP_JoinRequestIncoming", PlayerName(actor), party.Name);
+        PartyRpc.Send(party.LeaderSteamId, PartyRpc.JoinRequestIncoming, PlayerName(actor), party.Name);
         PartyRpc.SendJoinRequests(party);
         Plugin.Info("[Join] Join request sent: " + actor + " -> " + party.Name);
         message = "Join request sent.";
@@ -125,14 +125,14 @@ public sealed class PartyManager : MonoBehaviour
         joinRequests.Remove(requester);
         if (!accept)
         {
-            PartyRpc.Send(requester, "FP_Result", "Your join request was declined.", "");
+            PartyRpc.Send(requester, PartyRpc.Result, "Your join request was declined.", "");
             PartyRpc.SendJoinRequests(party);
             message = "Join request declined.";
             return true;
         }
 
         bool joined = TryAdd(party.PartyId, requester, out string joinMessage);
-        PartyRpc.Send(requester, "FP_Result", joined ? "Your join request was accepted." : joinMessage, "");
+        PartyRpc.Send(requester, PartyRpc.Result, joined ? "Your join request was accepted." : joinMessage, "");
         PartyRpc.SendJoinRequests(party);
         if (joined) Plugin.Info("[Join] Join request accepted: " + requester + " -> " + party.Name);
         message = joined ? "Join request accepted." : joinMessage;
@@ -147,7 +147,7 @@ public sealed class PartyManager : MonoBehaviour
         if (membership.ContainsKey(target)) { message = "Target is already in another party."; return false; }
         if (!IsOnline(target)) { message = "Target is offline."; return false; }
         invites[target] = new Invite { PartyId = party.PartyId, Inviter = actor, Target = target, ExpiresUtc = DateTime.UtcNow.AddSeconds(Mathf.Max(10, Plugin.Settings.InviteTimeoutSeconds.Value)) };
-        PartyRpc.Send(target, "FP_InviteIncoming", party.PartyId, PlayerName(actor), party.Name);
+        PartyRpc.Send(target, PartyRpc.InviteIncoming, party.PartyId, PlayerName(actor), party.Name);
         Plugin.Info("[Invite] Invite sent to " + PlayerName(target));
         message = "Invite sent to " + PlayerName(target) + ".";
         return true;
@@ -176,7 +176,7 @@ public sealed class PartyManager : MonoBehaviour
     {
         if (!TryGetActorParty(actor, out Party party) || party.LeaderSteamId != actor || target == actor || !party.Members.ContainsKey(target)) { message = "You cannot kick that player."; return false; }
         RemoveMember(party, target);
-        PartyRpc.Send(target, "FP_Result", "You were removed from the party.", "");
+        PartyRpc.Send(target, PartyRpc.Result, "You were removed from the party.", "");
         message = "Player removed.";
         return true;
     }
@@ -228,7 +228,7 @@ public sealed class PartyManager : MonoBehaviour
         membership.Remove(playerId);
         joinRequests.Remove(playerId);
         invites.Remove(playerId);
-        PartyRpc.Send(playerId, "FP_PartySnapshot", "", "");
+        PartyRpc.Send(playerId, PartyRpc.PartySnapshot, "", "");
         if (playerId == party.LeaderSteamId && party.Members.Count > 0)
         {
             party.LeaderSteamId = party.Members.Values.OrderByDescending(member => member.Assistant).ThenBy(member => member.JoinedUtc).First().PlayerId;
@@ -249,13 +249,13 @@ public sealed class PartyManager : MonoBehaviour
         parties.Remove(party.PartyId);
         Save();
         WeldeTorApi.RaiseDisbanded(party);
-        PartyRpc.SendMany(members, "FP_PartySnapshot", "", "");
+        PartyRpc.SendMany(members, PartyRpc.PartySnapshot, "", "");
     }
 
     internal void Broadcast(Party party)
     {
         string encoded = PartySnapshot.From(party).Encode();
-        foreach (long member in party.Members.Keys) PartyRpc.Send(member, "FP_PartySnapshot", encoded, "");
+        foreach (long member in party.Members.Keys) PartyRpc.Send(member, PartyRpc.PartySnapshot, encoded, "");
         PartyRpc.SendJoinRequests(party);
     }
 

@@ -288,7 +288,7 @@ internal sealed class PartyHud : MonoBehaviour
             && (browserSearchInput == null || !browserSearchInput.isFocused))
         {
             nextBrowserRefresh = Time.time + 6f;
-            PartyRpc.Client("FP_RequestBrowser");
+            PartyRpc.Client(PartyRpc.RequestBrowser);
         }
 
         if (Input.GetKeyDown(Plugin.Settings.ParsedPartyHotkey)
@@ -846,7 +846,7 @@ internal sealed class PartyHud : MonoBehaviour
                     ShowNotice("Enter a party name first.");
                     return;
                 }
-                if (!PartyRpc.Client("FP_CreateParty", name, (int) createJoinMode))
+                if (!PartyRpc.Client(PartyRpc.Create, name, (int) createJoinMode))
                     ShowNotice("Party network is not ready yet.");
             });
         NativeButton(left, "BROWSE PARTIES",
@@ -910,10 +910,10 @@ internal sealed class PartyHud : MonoBehaviour
 
         NativeButton(left, "LEAVE PARTY", new Vector2(24, -346),
             new Vector2(isLeader ? 204 : 426, 38))
-            .onClick.AddListener(() => PartyRpc.Client("FP_Leave"));
+            .onClick.AddListener(() => PartyRpc.Client(PartyRpc.Leave));
         if (isLeader)
             NativeButton(left, "DISBAND", new Vector2(246, -346), new Vector2(204, 38))
-                .onClick.AddListener(() => PartyRpc.Client("FP_Disband"));
+                .onClick.AddListener(() => PartyRpc.Client(PartyRpc.Disband));
 
         Text(right, "PARTY CONTROLS", new Vector2(18, -20), new Vector2(218, 26), 17,
             true, TextAlignmentOptions.TopLeft);
@@ -926,7 +926,7 @@ internal sealed class PartyHud : MonoBehaviour
             true, TextAlignmentOptions.TopLeft);
         if (isLeader)
             JoinModeButtons(right, snapshot.Visibility, -130, mode =>
-                PartyRpc.Client("FP_SetJoinMode", (int) mode));
+                PartyRpc.Client(PartyRpc.SetJoinMode, (int) mode));
         else
             Text(right, PartyManager.JoinModeLabel(snapshot.Visibility),
                 new Vector2(18, -132), new Vector2(218, 24), 13, false,
@@ -956,10 +956,10 @@ internal sealed class PartyHud : MonoBehaviour
             long requester = request.PlayerId;
             NativeButton(right, "ACCEPT", new Vector2(126, requestY), new Vector2(54, 28))
                 .onClick.AddListener(() =>
-                    PartyRpc.Client("FP_JoinRequestResponse", requester, true));
+                    PartyRpc.Client(PartyRpc.JoinRequestResponse, requester, true));
             NativeButton(right, "X", new Vector2(184, requestY), new Vector2(40, 28))
                 .onClick.AddListener(() =>
-                    PartyRpc.Client("FP_JoinRequestResponse", requester, false));
+                    PartyRpc.Client(PartyRpc.JoinRequestResponse, requester, false));
             requestY -= 36f;
         }
     }
@@ -971,7 +971,7 @@ internal sealed class PartyHud : MonoBehaviour
         browserPageIndex = 0;
         nextBrowserRefresh = Time.time + 6f;
         BuildWindow();
-        if (!PartyRpc.Client("FP_RequestBrowser"))
+        if (!PartyRpc.Client(PartyRpc.RequestBrowser))
             ShowNotice("Party network is not ready yet.");
     }
 
@@ -1004,7 +1004,7 @@ internal sealed class PartyHud : MonoBehaviour
             BuildWindow();
         });
         NativeButton(browser.transform, "REFRESH", new Vector2(516, -58), new Vector2(224, 34))
-            .onClick.AddListener(() => PartyRpc.Client("FP_RequestBrowser"));
+            .onClick.AddListener(() => PartyRpc.Client(PartyRpc.RequestBrowser));
 
         BrowserPartyEntry[] filtered = browserEntries.Where(entry => string.IsNullOrWhiteSpace(
             browserSearch) || entry.Name.IndexOf(browserSearch,
@@ -1046,7 +1046,7 @@ internal sealed class PartyHud : MonoBehaviour
                     new Vector2(124, 32));
                 string partyId = entry.PartyId;
                 string rpc = entry.Visibility == PartyVisibility.Public
-                    ? "FP_Join" : "FP_RequestJoin";
+                    ? PartyRpc.Join : PartyRpc.RequestJoin;
                 button.onClick.AddListener(() => PartyRpc.Client(rpc, partyId));
             }
             y -= 56f;
@@ -1082,7 +1082,7 @@ internal sealed class PartyHud : MonoBehaviour
         onlinePlayers.Clear();
         invitePageIndex = 0;
         BuildWindow();
-        if (!PartyRpc.Client("FP_RequestOnlinePlayers"))
+        if (!PartyRpc.Client(PartyRpc.RequestOnlinePlayers))
             ShowNotice("Party network is not ready yet.");
     }
 
@@ -1127,7 +1127,7 @@ internal sealed class PartyHud : MonoBehaviour
             Button button = NativeButton(row.transform, "INVITE",
                 new Vector2(568, -5), new Vector2(140, 30));
             long playerId = entry.PlayerId;
-            button.onClick.AddListener(() => PartyRpc.Client("FP_Invite", playerId));
+            button.onClick.AddListener(() => PartyRpc.Client(PartyRpc.Invite, playerId));
             y -= 45f;
         }
 
@@ -1203,14 +1203,14 @@ internal sealed class PartyHud : MonoBehaviour
                 .onClick.AddListener(() =>
                 {
                     page = PartyPage.Hall;
-                    PartyRpc.Client("FP_TransferLeader", selectedMemberId);
+                    PartyRpc.Client(PartyRpc.TransferLeader, selectedMemberId);
                 });
             NativeButton(actions.transform, "KICK MEMBER",
                 new Vector2(24, -224), new Vector2(280, 40))
                 .onClick.AddListener(() =>
                 {
                     page = PartyPage.Hall;
-                    PartyRpc.Client("FP_Kick", selectedMemberId);
+                    PartyRpc.Client(PartyRpc.Kick, selectedMemberId);
                 });
         }
         else
@@ -1251,14 +1251,14 @@ internal sealed class PartyHud : MonoBehaviour
         NativeButton(invite.transform, "ACCEPT", new Vector2(22, -120),
             new Vector2(160, 34)).onClick.AddListener(() =>
             {
-                PartyRpc.Client("FP_InviteResponse", PendingInviteId, true);
+                PartyRpc.Client(PartyRpc.InviteResponse, PendingInviteId, true);
                 PendingInviteId = string.Empty;
                 invite.SetActive(false);
             });
         NativeButton(invite.transform, "DECLINE", new Vector2(195, -120),
             new Vector2(160, 34)).onClick.AddListener(() =>
             {
-                PartyRpc.Client("FP_InviteResponse", PendingInviteId, false);
+                PartyRpc.Client(PartyRpc.InviteResponse, PendingInviteId, false);
                 PendingInviteId = string.Empty;
                 invite.SetActive(false);
             });
